@@ -36,13 +36,13 @@ internal sealed class MainForm : Form
         StartPosition = FormStartPosition.CenterScreen;
         Icon = TryLoadIcon();
 
-        BuildMenu();
         BuildUpdateBar();
 
         web.Dock = DockStyle.Fill;
         Controls.Add(web);
         // Added last so it sits above the WebView2 and stays visible.
         Controls.Add(updateBar);
+        BuildMenu();
 
         Load += async (_, _) => await StartAsync();
     }

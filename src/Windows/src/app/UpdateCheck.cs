@@ -30,15 +30,19 @@ internal static class UpdateCheck
     {
         try
         {
+            // ALVOMEX_UPDATE_URL asks another server (staging, a LAN server), as ALVOMEX_APP_URL opens another site.
+            string? endpoint = Environment.GetEnvironmentVariable("ALVOMEX_UPDATE_URL");
+            if (string.IsNullOrWhiteSpace(endpoint)) endpoint = Endpoint;
+
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
             http.DefaultRequestHeaders.UserAgent.ParseAdd("AlvoMexWindows/" + Program.Version);
 
-            using HttpResponseMessage response = await http.GetAsync(Endpoint, cancellationToken)
+            using HttpResponseMessage response = await http.GetAsync(endpoint, cancellationToken)
                                                            .ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)
                 return null;
 
-            await using var payload = await response.Content.ReadAsStreamAsync(cancellationToken)
+            using var payload = await response.Content.ReadAsStreamAsync(cancellationToken)
                                                     .ConfigureAwait(false);
             using JsonDocument doc = await JsonDocument.ParseAsync(payload, cancellationToken: cancellationToken)
                                                        .ConfigureAwait(false);
