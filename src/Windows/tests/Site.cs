@@ -13,7 +13,10 @@ using Xunit;
 
 namespace AlvoMex.Windows.Tests;
 
-/// <summary>The site a test serves on 127.0.0.1: each path's status and body, and the paths asked for.</summary>
+/// <summary>
+/// The site a test serves on 127.0.0.1: each path's status and body, and the paths asked for.
+/// The update check of the process and of the programs it starts asks it too.
+/// </summary>
 sealed class Site : IDisposable
 {
     public const string Market = "<h1>Market</h1><p><a href=\"portfolio.html\">Portfolio</a></p>";
