@@ -40,7 +40,7 @@ internal sealed class MainForm : Form
 
         web.Dock = DockStyle.Fill;
         Controls.Add(web);
-        // Added last so it sits above the WebView2 and stays visible.
+        // Added after the WebView2 so it sits above it and stays visible.
         Controls.Add(updateBar);
         BuildMenu();
 
