@@ -1,3 +1,5 @@
+namespace AlvoMex.Windows;
+
 internal static class ApplicationConfiguration
 {
     public static void Initialize()
